@@ -34,7 +34,7 @@ namespace VallaVik.Tests
             var main = Type.GetType("MelderaServer.Program, MelderaServer").GetMethod("Main", BindingFlags.NonPublic | BindingFlags.Static);
             var args = new[] { prefix, (string)Settings["ClientId"], (string)Settings["ClientSecret"] };
             new Thread(() => main.Invoke(null, new object[] { args })) { IsBackground = true }.Start();
-            Thread.Sleep(500);
+            Thread.Sleep(2000);
             ApiServer = prefix;
         }
 
