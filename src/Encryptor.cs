@@ -1,5 +1,4 @@
 using System;
-using System.IO;
 using System.Linq;
 using System.Security.Cryptography;
 using System.Text;
@@ -23,17 +22,11 @@ namespace VallaVik
                 rng.GetBytes(salt);
             }
             using (var aes = CreateAes(password, salt))
-            using (var output = new MemoryStream())
+            using (var encryptor = aes.CreateEncryptor())
             {
-                aes.GenerateIV();
-                output.Write(salt, 0, salt.Length);
-                output.Write(aes.IV, 0, aes.IV.Length);
-                using (var crypto = new CryptoStream(output, aes.CreateEncryptor(), CryptoStreamMode.Write))
-                {
-                    var data = Encoding.UTF8.GetBytes(text);
-                    crypto.Write(data, 0, data.Length);
-                }
-                return Convert.ToBase64String(output.ToArray());
+                var data = Encoding.UTF8.GetBytes(text);
+                var cipher = encryptor.TransformFinalBlock(data, 0, data.Length);
+                return Convert.ToBase64String(salt.Concat(aes.IV).Concat(cipher).ToArray());
             }
         }
 

@@ -72,7 +72,7 @@ namespace VallaVik.Tests
         {
             ShowForm();
 
-            Field<TabControl>("tcMain").SelectedTab = Field<TabPage>("tabPage2");
+            SelectTab("tabPage2");
 
             Assert.Equal("Please authorize at Meldera first.", _messages.Single());
             Assert.Same(Field<TabPage>("tpAuthorize"), Field<TabControl>("tcMain").SelectedTab);
@@ -119,7 +119,7 @@ namespace VallaVik.Tests
             Settings["ApiServer"] = ApiServer;
 
             ShowForm();
-            Field<TabControl>("tcMain").SelectedTab = Field<TabPage>("tabPage2");
+            SelectTab("tabPage2");
             Click("buAssets");
 
             Assert.Equal("You are already authorized and can send requests to Meldera", Field<Label>("laAuthorizedAs").Text);
@@ -133,7 +133,7 @@ namespace VallaVik.Tests
             Authorize();
             var clientId = Settings["ClientId"];
             Settings["ClientId"] = "unknown client";
-            Field<TabControl>("tcMain").SelectedTab = Field<TabPage>("tpAuthorize");
+            SelectTab("tpAuthorize");
             try
             {
                 Field<Button>("buAuthorize").PerformClick();
@@ -161,7 +161,7 @@ namespace VallaVik.Tests
             Field<Button>("buAuthorize").PerformClick();
             PumpUntil(() => _messages.Count > 0);
             Assert.StartsWith("Tokens received", _messages.Single());
-            Field<TabControl>("tcMain").SelectedTab = Field<TabPage>("tabPage2");
+            SelectTab("tabPage2");
             return JObject.Parse(_messages.Single().Substring(_messages.Single().IndexOf('{')));
         }
 
@@ -171,6 +171,11 @@ namespace VallaVik.Tests
             _form.Show();
             _closer.Start();
             Application.DoEvents();
+        }
+
+        private void SelectTab(string page)
+        {
+            Field<TabControl>("tcMain").SelectedTab = Field<TabPage>(page);
         }
 
         private void Click(string button)
