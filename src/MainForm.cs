@@ -81,7 +81,7 @@ namespace VallaVik
         /// The browser can raise this event off the UI thread. Controls may only be touched on
         /// their own thread, so the call is sent through Invoke when needed.
         /// </summary>
-        private void WebBrowserOnLoadCompleted(object sender, LoadCompletedEventArgs url)
+        private void WebBrowserOnLoadCompleted(object sender, LoadCompletedEventArgs e)
         {
             if (paBrowser.InvokeRequired)
             {

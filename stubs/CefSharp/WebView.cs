@@ -18,7 +18,7 @@ namespace CefSharp
         public string Url { get; private set; }
     }
 
-    public delegate void LoadCompletedEventHandler(object sender, LoadCompletedEventArgs url);
+    public delegate void LoadCompletedEventHandler(object sender, LoadCompletedEventArgs e);
 }
 
 namespace CefSharp.WinForms
