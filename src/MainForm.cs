@@ -35,7 +35,7 @@ namespace VallaVik
 
         private TabControl tcMain;
         private TabPage tpAuthorize;
-        private TabPage tabPage2;
+        private TabPage tpRequests;
         private Panel paBrowser;
         private Panel paAuthorize;
         private FlowLayoutPanel paTop;
@@ -293,7 +293,7 @@ namespace VallaVik
         private void tcMain_Selecting(object sender, TabControlCancelEventArgs e)
         {
             // The request tab can't be opened until a refresh token is stored.
-            if (e.TabPage == tabPage2)
+            if (e.TabPage == tpRequests)
                 if (string.IsNullOrWhiteSpace(Settings.Default.RefreshToken))
                 {
                     MessageBox.Show("Please authorize at Meldera first.");
@@ -326,20 +326,20 @@ namespace VallaVik
             this.laAuthorizedAs = new Label();
             this.buAuthorize = new Button();
             this.tbUrl = new TextBox();
-            this.tabPage2 = new TabPage();
+            this.tpRequests = new TabPage();
             this.buGetNewToken = new Button();
             this.buAssets = new Button();
             this.tcMain.SuspendLayout();
             this.tpAuthorize.SuspendLayout();
             this.paAuthorize.SuspendLayout();
             this.paTop.SuspendLayout();
-            this.tabPage2.SuspendLayout();
+            this.tpRequests.SuspendLayout();
             this.SuspendLayout();
             // 
             // tcMain
             // 
             this.tcMain.Controls.Add(this.tpAuthorize);
-            this.tcMain.Controls.Add(this.tabPage2);
+            this.tcMain.Controls.Add(this.tpRequests);
             this.tcMain.Dock = DockStyle.Fill;
             this.tcMain.Location = new Point(0, 0);
             this.tcMain.Margin = new Padding(4);
@@ -425,18 +425,18 @@ namespace VallaVik
             this.tbUrl.Size = new Size(960, 15);
             this.tbUrl.TabIndex = 2;
             // 
-            // tabPage2
+            // tpRequests
             // 
-            this.tabPage2.Controls.Add(this.buGetNewToken);
-            this.tabPage2.Controls.Add(this.buAssets);
-            this.tabPage2.Location = new Point(4, 25);
-            this.tabPage2.Margin = new Padding(4);
-            this.tabPage2.Name = "tabPage2";
-            this.tabPage2.Padding = new Padding(4);
-            this.tabPage2.Size = new Size(979, 634);
-            this.tabPage2.TabIndex = 1;
-            this.tabPage2.Text = "2. Make requests to the Meldera API";
-            this.tabPage2.UseVisualStyleBackColor = true;
+            this.tpRequests.Controls.Add(this.buGetNewToken);
+            this.tpRequests.Controls.Add(this.buAssets);
+            this.tpRequests.Location = new Point(4, 25);
+            this.tpRequests.Margin = new Padding(4);
+            this.tpRequests.Name = "tpRequests";
+            this.tpRequests.Padding = new Padding(4);
+            this.tpRequests.Size = new Size(979, 634);
+            this.tpRequests.TabIndex = 1;
+            this.tpRequests.Text = "2. Make requests to the Meldera API";
+            this.tpRequests.UseVisualStyleBackColor = true;
             // 
             // buGetNewToken
             // 
@@ -477,7 +477,7 @@ namespace VallaVik
             this.paAuthorize.PerformLayout();
             this.paTop.ResumeLayout(false);
             this.paTop.PerformLayout();
-            this.tabPage2.ResumeLayout(false);
+            this.tpRequests.ResumeLayout(false);
             this.ResumeLayout(false);
         }
     }

@@ -72,7 +72,7 @@ namespace VallaVik.Tests
         {
             ShowForm();
 
-            SelectTab("tabPage2");
+            SelectTab("tpRequests");
 
             Assert.Equal("Please authorize at Meldera first.", _messages.Single());
             Assert.Same(Field<TabPage>("tpAuthorize"), Field<TabControl>("tcMain").SelectedTab);
@@ -119,7 +119,7 @@ namespace VallaVik.Tests
             Settings["ApiServer"] = ApiServer;
 
             ShowForm();
-            SelectTab("tabPage2");
+            SelectTab("tpRequests");
             Click("buAssets");
 
             Assert.Equal("You are already authorized and can send requests to Meldera", Field<Label>("laAuthorizedAs").Text);
@@ -161,7 +161,7 @@ namespace VallaVik.Tests
             Field<Button>("buAuthorize").PerformClick();
             PumpUntil(() => _messages.Count > 0);
             Assert.StartsWith("Tokens received", _messages.Single());
-            SelectTab("tabPage2");
+            SelectTab("tpRequests");
             return JObject.Parse(_messages.Single().Substring(_messages.Single().IndexOf('{')));
         }
 
