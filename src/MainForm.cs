@@ -285,7 +285,7 @@ namespace VallaVik
             }
         }
 
-        private void fmMain_Shown(object sender, EventArgs e)
+        private void MainForm_Shown(object sender, EventArgs e)
         {
             RefreshAuthorizationInfoLabel();
         }
@@ -470,7 +470,7 @@ namespace VallaVik
             this.Name = "MainForm";
             this.StartPosition = FormStartPosition.CenterScreen;
             this.Text = "Meldera External OAuth2 API Client Sample";
-            this.Shown += new EventHandler(this.fmMain_Shown);
+            this.Shown += new EventHandler(this.MainForm_Shown);
             this.tcMain.ResumeLayout(false);
             this.tpAuthorize.ResumeLayout(false);
             this.paAuthorize.ResumeLayout(false);
