@@ -147,7 +147,7 @@ namespace VallaVik
 
         private AuthorizationResponse FinishAuthorization(string callbackUrl, string state)
         {
-            var qs = HttpUtility.ParseQueryString(new System.Uri(callbackUrl).Query);
+            var qs = HttpUtility.ParseQueryString(new Uri(callbackUrl).Query);
             // An error in the callback is reported before looking for a code.
             if (qs.AllKeys.Contains("error"))
                 return new AuthorizationResponse
@@ -259,15 +259,13 @@ namespace VallaVik
                     writeStream.Write(dataBytes, 0, dataBytes.Length);
                 }
             }
-            string result;
-            using (var resp = (HttpWebResponse)request.GetResponse())
+            using (var resp = request.GetResponse())
             {
                 var stream = resp.GetResponseStream();
                 // With no response stream the caller gets null, not "".
                 if (stream == null) return null;
-                result = new StreamReader(stream).ReadToEnd();
+                return new StreamReader(stream).ReadToEnd();
             }
-            return result;
         }
 
         private void RefreshAuthorizationInfoLabel()
